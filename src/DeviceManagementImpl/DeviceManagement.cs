@@ -12,8 +12,8 @@ namespace Cyteza.EibnetIp.DeviceManagementImpl
        #region PT Converter
 
             /// <summary>
-            /// Adds UInt32 as a source type and a destination type. Converting to UInt32 returns
-            /// the value unchanged, and every other case goes to the base converter.
+            /// Adds UInt32 as a source type and a destination type. Converting from or to UInt32
+            /// returns the value unchanged, and every other case goes to the base converter.
             /// </summary>
             public class PT_Converter : TypeConverter
            {
@@ -22,8 +22,6 @@ namespace Cyteza.EibnetIp.DeviceManagementImpl
                  {
                     if(sourceType == typeof(UInt32)) 
                     {
-                        // The base ConvertFrom is not overridden for UInt32, so this advertises a
-                        // conversion that the base class has to carry out.
                         return true;
                     }
                     return base.CanConvertFrom(context, sourceType);
@@ -32,6 +30,10 @@ namespace Cyteza.EibnetIp.DeviceManagementImpl
                  public override object ConvertFrom(ITypeDescriptorContext context, 
                      System.Globalization.CultureInfo culture, object value)
                  {
+                     if(value is UInt32)
+                     {
+                         return value;
+                     }
                      return base.ConvertFrom(context, culture, value);
                  }
 

@@ -471,7 +471,7 @@ namespace Cyteza.EibnetIp.Enumerator
                 }
 
                 // The path string begins right after the 4-byte cbSize field.
-                IntPtr pDevicePathName = new IntPtr(detailDataBuffer.ToInt32() + 4);
+                IntPtr pDevicePathName = new IntPtr(detailDataBuffer.ToInt64() + 4);
                 mySP_DEVICE_INTERFACE_DETAIL_DATA.DevicePath = Marshal.PtrToStringAuto(pDevicePathName);
                 Marshal.FreeHGlobal(detailDataBuffer);
 
@@ -639,10 +639,12 @@ namespace Cyteza.EibnetIp.Enumerator
 
             if (ParseParameter(sDesc, PID, ref sValue) == false)
             {
+                uVendorId = 0;
                 return false;
             }
             if (Int32.TryParse(sValue, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out iValue) == false)
             {
+                uVendorId = 0;
                 return false;
             }
             uProductId = (UInt32)iValue;
