@@ -565,9 +565,8 @@ namespace Cyteza.EibnetIp.CoreImpl
             CheckSocketsReleased();
             CancelAllThreads(m_ThreadList);
 
-            // The result is the number of devices collected. In a specific-device search it is at
-            // most 1 once a match is found, but other devices found before the match can also be
-            // counted.
+            // The result is the number of devices collected. In a specific-device search it is 1
+            // once a match is found and 0 otherwise.
             return this.Count;
         }
 
@@ -825,6 +824,9 @@ namespace Cyteza.EibnetIp.CoreImpl
                                 break;
                             }
               					
+                            // A search for one device keeps no other device.
+                            if (this.m_SpecificDevice != null || this.m_SpecificMacAddress != null) continue;
+
                             // The list is not locked, and several adapter threads can add to it at
                             // the same time.
                             m_DeviceList.Add(SearchResponse);
