@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
+using Microsoft.Win32;
 using Cyteza.EibnetIp.Enumerator;
 using Xunit;
 
@@ -96,6 +98,47 @@ public class InterfaceEnumeratorTests : IDisposable
         Assert.Contains("1.0.0.1", File.ReadAllText("Welrotro sc/Falcon/USB/older.inf"));
         devices.Sort((a, b) => a.VendorID.CompareTo(b.VendorID));
         Assert.Equal(new[] { "1234:1", "135E:23" }, devices.ConvertAll(d => d.VendorID.ToString("X") + ":" + d.ProductID.ToString("X")));
+    }
+
+    [Fact]
+    public void LogFileFollowsTheRegistrySwitch()
+    {
+        MakeFolder("WELROTRO sc\\Baggage");
+        MakeFolder("Welrotro sc\\Falcon\\USB");
+        WriteInf("WELROTRO sc/Baggage", "novid.inf", KnxUsbClass, "01/02/2020,1.0.0.1", "USB\\VID_135E");
+        const string key = @"Software\Welrotro s.c.\EibaLog";
+        string[] logs = new string[4];
+        try
+        {
+            for (int options = 0; options < 4; options++)
+            {
+                string dir = Path.Combine(m_Dir, "log" + options);
+                Directory.CreateDirectory(dir);
+                logs[options] = Path.Combine(dir, "CytezaUsbEnumerator.hlg");
+                if (options > 0)
+                {
+                    RegistryKey logKey = Registry.LocalMachine.CreateSubKey(key);
+                    logKey.SetValue("LogfileDir", dir);
+                    logKey.SetValue("DefaultOptions", options);
+                    logKey.Close();
+                }
+                new CytezaUsbEnumerator().EnumerateCytezaUsbDevices();
+            }
+        }
+        finally
+        {
+            Registry.LocalMachine.DeleteSubKeyTree(key, false);
+        }
+
+        Assert.False(File.Exists(logs[0]));
+        string[] both = File.ReadAllLines(logs[3]);
+        Assert.All(both, line => Assert.Matches(@"^\d{4}-\d\d-\d\d \d\d:\d\d:\d\dZ ", line));
+        Assert.Contains(both, line => line.Contains("device #0 found"));
+        Assert.Contains(both, line => line.Contains("has no product- or vendor- id"));
+        string[] errors = File.ReadAllLines(logs[2]);
+        Assert.True(Array.TrueForAll(errors, line => line.Contains("has no product- or vendor- id")));
+        Assert.NotEmpty(errors);
+        Assert.False(Array.Exists(File.ReadAllLines(logs[1]), line => line.Contains("has no product- or vendor- id")));
     }
 
     [Fact]
