@@ -10,4 +10,5 @@ ln -sf libsetupapi.so stubs/build/libhid.so
 ln -sf libsetupapi.so stubs/build/libkernel32.so
 dotnet build tests/Cyteza.EibnetIp.Tests
 export MONO_REGISTRY_PATH="$(mktemp -d)"
+trap 'rm -rf "$MONO_REGISTRY_PATH"' EXIT
 LD_LIBRARY_PATH="$PWD/stubs/build" scripts/with-knxd.sh dotnet test tests/Cyteza.EibnetIp.Tests --no-build

@@ -1,4 +1,3 @@
-using System;
 using Cyteza.EibnetIp.Types;
 using Cyteza.EibnetIp.CoreImpl;
 

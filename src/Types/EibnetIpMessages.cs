@@ -196,34 +196,6 @@ namespace Cyteza.EibnetIp.Types
 	}
 
 	/// <summary>
-	/// Connectionstate request body: channel id, reserved, control HPAI.
-	/// </summary>
-	public class CConnectionStateRequestBody : CEibnetIpBody
-	{
-		public byte CommunicationChannelId;
-		public CIpv4Hpai ControlEndpoint = new CIpv4Hpai();
-
-		public override SvcType ServiceType
-		{
-			get { return SvcType.ConnectionstateRequest; }
-		}
-
-		internal override void Read(CFrameReader r)
-		{
-			CommunicationChannelId = r.Byte();
-			r.Byte();
-			ControlEndpoint = new CIpv4Hpai(r);
-		}
-
-		internal override void Write(List<byte> buf)
-		{
-			buf.Add(CommunicationChannelId);
-			buf.Add(0x00);
-			ControlEndpoint.Write(buf);
-		}
-	}
-
-	/// <summary>
 	/// Disconnect request body: channel id, reserved, control HPAI.
 	/// </summary>
 	public class CDisconnectRequestBody : CEibnetIpBody
@@ -248,6 +220,23 @@ namespace Cyteza.EibnetIp.Types
 			buf.Add(ChannelId);
 			buf.Add(0x00);
 			ControlEndpoint.Write(buf);
+		}
+	}
+
+	/// <summary>
+	/// Connectionstate request body: laid out as the disconnect request.
+	/// </summary>
+	public class CConnectionStateRequestBody : CDisconnectRequestBody
+	{
+		public byte CommunicationChannelId
+		{
+			get { return ChannelId; }
+			set { ChannelId = value; }
+		}
+
+		public override SvcType ServiceType
+		{
+			get { return SvcType.ConnectionstateRequest; }
 		}
 	}
 
