@@ -313,13 +313,10 @@ namespace Cyteza.EibnetIp.Types
 			m_abyDib[1] = 0x01;
 		}
 
-		internal CDeviceInformationDib(CFrameReader r)
+		internal CDeviceInformationDib(CFrameReader r) : this()
 		{
 			r.Expect(DIB_LENGTH);
 			r.Expect(0x01);
-			m_abyDib = new byte[DIB_LENGTH];
-			m_abyDib[0] = DIB_LENGTH;
-			m_abyDib[1] = 0x01;
 			r.Bytes(DIB_LENGTH - 2).CopyTo(m_abyDib, 2);
 		}
 
