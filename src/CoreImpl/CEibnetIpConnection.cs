@@ -133,7 +133,7 @@ namespace Cyteza.EibnetIp.CoreImpl
 
 		public IPAddress GetLocalIpAddress()
 		{
-			if (LocalInterfaceAddress == null) return GetDefaultLocalIpAddress();
+			if (LocalInterfaceAddress == null || LocalInterfaceAddress.Equals(IPAddress.Any)) return GetDefaultLocalIpAddress();
 			else return LocalInterfaceAddress;
 		}
 
@@ -1233,8 +1233,8 @@ namespace Cyteza.EibnetIp.CoreImpl
 			
 			// try parse
 			CEibnetIpMsg	EibnetIpMsg =	null;
-			// With logging on, a parse failure is caught and logged and null is returned; with
-			// logging off the constructor's exception reaches the caller.
+			// A parse failure gives null, which the callers log as an unparsable message; with
+			// logging on it is logged here as well.
 			if (Log.IsInfoLogEnabled() || Log.IsErrorLogEnabled())
 			{
 			
@@ -1251,7 +1251,12 @@ namespace Cyteza.EibnetIp.CoreImpl
 			}
 			else
 			{
-				EibnetIpMsg	=	new CEibnetIpMsg(data);
+				try
+				{
+					EibnetIpMsg	=	new CEibnetIpMsg(data);
+				}
+				catch(System.Exception)
+				{}
 			}
 			if (EibnetIpMsg != null)
 			{
@@ -1394,7 +1399,7 @@ namespace Cyteza.EibnetIp.CoreImpl
 									bSendAck = true;
 									m_SequenceCounterIn.Inc();
 								}
-								else if (treqbody.ConnectionHeader.SequenceCounter.Value == m_SequenceCounterIn.Value - 1)
+								else if (treqbody.ConnectionHeader.SequenceCounter.Value == (byte)(m_SequenceCounterIn.Value - 1))
 								{
 									Log.ErrorLog("(DataReceiveThread) Telegram is ACKed and discarded, as sequence counter is too small by 1");
 									bSendAck = true;
@@ -1555,7 +1560,7 @@ namespace Cyteza.EibnetIp.CoreImpl
 									bSendAck = true;
 									m_SequenceCounterIn.Inc();
 								}
-								else if (treqbody.ConnectionHeader.SequenceCounter.Value == m_SequenceCounterIn.Value - 1)
+								else if (treqbody.ConnectionHeader.SequenceCounter.Value == (byte)(m_SequenceCounterIn.Value - 1))
 								{
 									bSendAck = true;
 								}
@@ -2482,13 +2487,15 @@ namespace Cyteza.EibnetIp.CoreImpl
 				{
 					m_remoteConfigEP = new CIpv4Hpai();
 				}
-				m_remoteConfigEP.IpAddress		=	IPAddress.Parse(sAddress);
-				// Parse errors in either string are swallowed; the address may already be changed
-				// when the port fails.
+				// Both strings are parsed before either is set, so a bad port leaves the address as it was.
+				IPAddress address				=	IPAddress.Parse(sAddress);
 				m_remoteConfigEP.PortNumber		=	(ushort)Convert.ToDecimal(sPort);
+				m_remoteConfigEP.IpAddress		=	address;
 			}
-			catch (System.Exception)
-			{}
+			catch (System.Exception ex)
+			{
+				throw new ArgumentException("Invalid gateway address or port: " + sAddress + ":" + sPort, ex);
+			}
 		}
 	}
 }

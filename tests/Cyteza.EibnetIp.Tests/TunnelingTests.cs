@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
 using Cyteza.cEMI;
 using Cyteza.EibnetIp.CoreImpl;
 using Cyteza.EibnetIp.Types;
@@ -122,6 +124,38 @@ public class TunnelingTests
         {
             writer.Disconnect();
             listener.Disconnect();
+        }
+    }
+
+    [Fact]
+    public void ADatagramThatIsNoFrameEndsNoReceiving()
+    {
+        // a gateway of the test's own, for what knxd never sends: it takes the connection, sends the
+        // client's data endpoint a datagram that is no KNXnet/IP frame, then a tunnelling request
+        using (UdpClient gateway = new UdpClient(new IPEndPoint(Net.Client, 0)))
+        {
+            IPEndPoint gatewayEP = (IPEndPoint)gateway.Client.LocalEndPoint;
+            Task fake = Task.Run(() =>
+            {
+                IPEndPoint client = null;
+                byte[] request = gateway.Receive(ref client);
+                byte[] connected = Net.Hex("06 10 02 06 00 14 01 00 08 01 00 00 00 00 00 00 04 04 11 05");
+                gateway.Send(connected, connected.Length, client);
+                IPEndPoint data = new IPEndPoint(client.Address, request[20] << 8 | request[21]);
+                byte[] tunneling = Net.Hex("06 10 04 20 00 15 04 01 00 00 29 00 bc e0 11 05 0a 03 01 00 81");
+                gateway.Send(new byte[] { 1, 2, 3 }, 3, data);
+                gateway.Send(tunneling, tunneling.Length, data);
+                while (gateway.Receive(ref client)[3] != 0x09) { }
+                byte[] disconnected = Net.Hex("06 10 02 0a 00 08 01 00");
+                gateway.Send(disconnected, disconnected.Length, client);
+            });
+            CTunnelingConnection connection = new CTunnelingConnection(new CIpv4Hpai(gatewayEP.Address, gatewayEP.Port));
+            List<byte[]> received = new List<byte[]>();
+            connection.OnReceiveData += (source, telegram) => { lock (received) received.Add(telegram.Data); };
+            connection.Connect();
+            Assert.True(Net.WaitFor(() => { lock (received) return received.Count == 1; }));
+            Assert.True(connection.Disconnect());
+            Assert.True(fake.Wait(5000));
         }
     }
 
