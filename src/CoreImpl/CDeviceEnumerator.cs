@@ -148,6 +148,7 @@ namespace Cyteza.EibnetIp.CoreImpl
             m_nSearchTimeout = 2;      // in sec. 2 is already long in LAN enviroment
             m_nReceiveTimeout = 2;		// in sec.
             m_LocalInterfaceAddress = CEibnetIpConnection.GetDefaultLocalIpAddress();
+            m_stopOnFirstDeviceFound = false;
         }
 
         #region Event handling
@@ -203,6 +204,7 @@ namespace Cyteza.EibnetIp.CoreImpl
             // device.
             m_SpecificDevice = null;
             m_SpecificMacAddress = null;
+            m_stopOnFirstDeviceFound = false;
             
             EnumerateDevices();
         }
@@ -231,8 +233,7 @@ namespace Cyteza.EibnetIp.CoreImpl
             }
             else if (searchTimeout==0) 
             {
-                // A timeout of zero means stop at the first device found. Once set, this flag is
-                // never cleared, so it also applies to every later search on this instance. A
+                // A timeout of zero means stop at the first device found, for this search only. A
                 // negative timeout keeps the defaults.
                 m_stopOnFirstDeviceFound = true;
             }          
@@ -331,10 +332,11 @@ namespace Cyteza.EibnetIp.CoreImpl
                 }
                 
                 // If neither a target address nor a MAC address is set, the full timeout is waited
-                // out. Otherwise the wait ends when the device is signalled, or after 2000 ms.
+                // out, or until the first device when the search stops there. Otherwise the wait
+                // ends when the device is signalled, or after 2000 ms.
                 if (m_SpecificDevice==null && m_SpecificMacAddress==null)
                     // undefined result
-                    Thread.Sleep(m_nSearchTimeout * 1000);
+                    m_SpecificDeviceFound.WaitOne(m_nSearchTimeout * 1000, true);
                 else
                     // search for specific device and exit on the first found
                     if (m_SpecificDevice!=null)
@@ -792,8 +794,11 @@ namespace Cyteza.EibnetIp.CoreImpl
                             {
                                 // The list is cleared so that the matching device alone is at
                                 // index 0, which is where GetEndPoint reads it.
-                                m_DeviceList.Clear();
-                                m_DeviceList.Add(SearchResponse);
+                                lock (m_DeviceList)
+                                {
+                                    m_DeviceList.Clear();
+                                    m_DeviceList.Add(SearchResponse);
+                                }
                                 if (deviceFoundCallbackClient != null) 
                                 {
                                     DeviceInfo myDeviceInfo = new DeviceInfo(
@@ -811,8 +816,11 @@ namespace Cyteza.EibnetIp.CoreImpl
                             if (this.m_SpecificMacAddress != null &&
                                 SearchResponse.Body.DeviceHardware.MacAddress.CompareTo(this.m_SpecificMacAddress))
                             {
-                                m_DeviceList.Clear();
-                                m_DeviceList.Add(SearchResponse);
+                                lock (m_DeviceList)
+                                {
+                                    m_DeviceList.Clear();
+                                    m_DeviceList.Add(SearchResponse);
+                                }
                                 if (deviceFoundCallbackClient != null) 
                                 {
                                     DeviceInfo myDeviceInfo = new DeviceInfo(
@@ -827,9 +835,8 @@ namespace Cyteza.EibnetIp.CoreImpl
                             // A search for one device keeps no other device.
                             if (this.m_SpecificDevice != null || this.m_SpecificMacAddress != null) continue;
 
-                            // The list is not locked, and several adapter threads can add to it at
-                            // the same time.
-                            m_DeviceList.Add(SearchResponse);
+                            // Several adapter threads can add to the list at the same time.
+                            lock (m_DeviceList) m_DeviceList.Add(SearchResponse);
                             // fire event for early device found notification
                             if (deviceFoundCallbackClient != null)
                             {
@@ -1025,6 +1032,7 @@ namespace Cyteza.EibnetIp.CoreImpl
                 // for async sockets this exception means, read timeout
                 nReceiveBytes = 0;
             }
+            sock.Close();
 	
             // process received data
             if (nReceiveBytes > 0)

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Cyteza.EibnetIp.CoreImpl;
 using Cyteza.EibnetIp.Types;
@@ -89,6 +91,11 @@ public class DiscoveryTests
         Assert.Null(enumerator.GetDeviceDescription(IPAddress.Parse("198.51.100.77")));
         Assert.Null(enumerator.GetDeviceDescription(new byte[] { 2, 0, 0, 0, 0, 1 }));
         Assert.Null(CDeviceEnumerator.GetDeviceDescription(Net.Client, Net.Gateway, 3699));
+
+        // each query closes its socket
+        int openFiles = Directory.GetFileSystemEntries("/proc/self/fd").Length;
+        for (int i = 0; i < 20; i++) CDeviceEnumerator.GetDeviceDescription(Net.Client, Net.GatewayEP);
+        Assert.InRange(Directory.GetFileSystemEntries("/proc/self/fd").Length, 0, openFiles + 5);
     }
 
     [Fact]
@@ -106,6 +113,16 @@ public class DiscoveryTests
         Assert.True(watch.ElapsedMilliseconds < 5000);
         Thread.Sleep(2500);
         Assert.Single(found);
+
+        // a later search with a timeout reports every answer: its request goes out twice here
+        enumerator.OnPreTransmitConfigRawData += (ref byte[] data) =>
+        {
+            using (UdpClient again = new UdpClient(new IPEndPoint(Net.Client, 0)))
+                again.Send(data, data.Length, new IPEndPoint(Constants.EibnetMCAddr, Constants.EibnetMCPort));
+        };
+        enumerator.AsyncEnumerateDevices(null, 1);
+        Assert.True(Net.WaitFor(() => { lock (found) return found.Count == 3; }));
+        enumerator.StopAsyncEnumerateDevices();
     }
 
     [Fact]
