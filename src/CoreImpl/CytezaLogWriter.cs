@@ -16,13 +16,12 @@ namespace Cyteza.EibnetIp.CoreImpl
         /// </summary>
         public CytezaLogWriter(string sComponentLogName)
         {
-            RegistryKey welrotroLogKey;
+            RegistryKey welrotroLogKey = null;
             int nLogLevel;
 
             try
             {
-                // The registry key opened here is closed only when every read succeeds; an
-                // exception skips the Close call.
+                // The registry key opened here is closed in finally, also when a read fails.
                 welrotroLogKey = Registry.LocalMachine.OpenSubKey(@"Software\Welrotro s.c.\EibaLog");
                 _filename = (string)welrotroLogKey.GetValue("LogfileDir");
                 // When the directory value exists, a separator is appended so the file name below
@@ -34,10 +33,12 @@ namespace Cyteza.EibnetIp.CoreImpl
                 // enables both and 2 enables errors only.
                 _isInfoLogOn = (nLogLevel & 0x01) != 0 ? true : false;
                 _isErrorLogOn = (nLogLevel & 0x02) != 0 ? true : false;
-
-                welrotroLogKey.Close();
             }
             catch (Exception ) { }
+            finally
+            {
+                if (welrotroLogKey != null) welrotroLogKey.Close();
+            }
             // For example, "CytezaUsbEnumerator" becomes
             // "<LogfileDir>\CytezaUsbEnumerator.hlg".
             _filename += sComponentLogName + ".hlg";
@@ -73,9 +74,9 @@ namespace Cyteza.EibnetIp.CoreImpl
                     // Seek, new lines would overwrite the start of the existing log.
                     sw = new StreamWriter(new FileStream(_filename, FileMode.OpenOrCreate));
                     sw.BaseStream.Seek(0, SeekOrigin.End);
-                    // The "u" format with invariant info gives a sortable UTC-style stamp, such as
+                    // The "u" format with invariant info gives a sortable UTC stamp, such as
                     // "2000-01-02 03:04:05Z", whatever the user's culture.
-                    String sLogLine = System.DateTime.Now.ToString("u", System.Globalization.DateTimeFormatInfo.InvariantInfo) + " ";
+                    String sLogLine = System.DateTime.UtcNow.ToString("u", System.Globalization.DateTimeFormatInfo.InvariantInfo) + " ";
                     sLogLine += text;
                     sw.WriteLine(sLogLine);
                 }
