@@ -162,7 +162,8 @@ namespace Cyteza.EibnetIp.Enumerator
                 }
 
                 netInterface.InterfaceName = ni.Description;
-                netInterface.IsValid = true;
+                // valid as NetworkInterfaceInfo.IsValid says: an IPv4 address that is not loopback
+                netInterface.IsValid = netInterface.IpAddress != null && !netInterface.IpAddress.StartsWith("127.");
                 m_nCurrentPosition++;
             }
 

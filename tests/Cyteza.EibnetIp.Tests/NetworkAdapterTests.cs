@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Net.NetworkInformation;
 using Cyteza.Auxiliary;
 using Cyteza.EibnetIp.CoreImpl;
@@ -32,6 +33,22 @@ public class NetworkAdapterTests
         Assert.Equal(Net.Client.ToString(), enumerator.FindNextInterface().IpAddress);
         Assert.Null(enumerator.FindNextInterface());
         Assert.Equal(nic.Id, ((NetworkInterface)Assert.Single(enumerator.GetNetworkInterfaces(true, true, true))).Id);
+
+        // an adapter that is up and has no IPv4 address is not valid
+        Process.Start("ip", "link add noaddr0 up type veth peer name noaddr1").WaitForExit();
+        try
+        {
+            Process.Start("ip", "link set noaddr1 up").WaitForExit();
+            Assert.True(Net.WaitFor(() => enumerator.GetNetworkAdapterInfos(true, false, false).Count == 3));
+            List<NetworkInterfaceInfo> interfaces = new List<NetworkInterfaceInfo>();
+            for (NetworkInterfaceInfo info = enumerator.FindNextInterface(); info != null; info = enumerator.FindNextInterface()) interfaces.Add(info);
+            Assert.Equal(3, interfaces.Count);
+            Assert.All(interfaces, info => Assert.Equal(info.IpAddress != null, info.IsValid));
+        }
+        finally
+        {
+            Process.Start("ip", "link del noaddr0").WaitForExit();
+        }
     }
 
     [Fact]
