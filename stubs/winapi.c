@@ -25,6 +25,7 @@
 #define ERROR_INVALID_HANDLE		6
 #define ERROR_INSUFFICIENT_BUFFER	122
 #define ERROR_NO_MORE_ITEMS			259
+#define ERROR_INVALID_USER_BUFFER	1784
 
 #define MAX_DEVICES		255
 #define MAX_SETS		16
@@ -119,7 +120,8 @@ int SetupDiEnumDeviceInterfaces(intptr_t handle, SP_DEVINFO_DATA *devinfo, const
 	return 1;
 }
 
-/* The detail data is a 4-byte cbSize followed by the NUL-terminated device path. */
+/* The detail data is a 4-byte cbSize followed by the NUL-terminated device path. As on Windows,
+   cbSize must be the size of the ANSI structure: 8 in a 64-bit process, 5 in a 32-bit one. */
 int SetupDiGetDeviceInterfaceDetailA(intptr_t handle, SP_DEVICE_INTERFACE_DATA *data, char *detail, uint32_t size,
 	uint32_t *required, void *devinfo)
 {
@@ -129,6 +131,7 @@ int SetupDiGetDeviceInterfaceDetailA(intptr_t handle, SP_DEVICE_INTERFACE_DATA *
 	uint32_t need = 4 + (uint32_t)strlen(path) + 1;
 	if (required) *required = need;
 	if (!detail || size < need) return fail(ERROR_INSUFFICIENT_BUFFER);
+	if (*(uint32_t *)detail != (sizeof(void *) == 8 ? 8 : 5)) return fail(ERROR_INVALID_USER_BUFFER);
 	strcpy(detail + 4, path);
 	return 1;
 }

@@ -454,8 +454,9 @@ namespace Cyteza.EibnetIp.Enumerator
                 //
                 IntPtr detailDataBuffer = Marshal.AllocHGlobal((int)nRequiredSize);
                 // cbSize must be the size of the fixed struct header rather than the buffer size:
-                // 4 + char size gives 6 for Unicode. A wrong value makes the call fail.
-                Marshal.WriteInt32(detailDataBuffer, (4 + Marshal.SystemDefaultCharSize));
+                // 8 in a 64-bit process, else 4 + char size, 6 for Unicode. A wrong value makes the
+                // call fail.
+                Marshal.WriteInt32(detailDataBuffer, (IntPtr.Size == 8 ? 8 : 4 + Marshal.SystemDefaultCharSize));
 
                 if (HIDImports.SetupDiGetDeviceInterfaceDetail(m_hHidDeviceInfoSet, 
                                                                     ref mySP_DEVICE_INTERFACE_DATA,
@@ -709,8 +710,17 @@ namespace Cyteza.EibnetIp.Enumerator
                 return +1;
             }
 
-            // Note! the version part is a sting y.m.d.b
-            // y, m, d  and b are decimal numbers
+            // Note! DriverVer is "mm/dd/yyyy,w.x.y.z": the date decides, then the version, whose
+            // parts are decimal numbers; what does not parse so is compared as text
+            string[] asVersion1 = sVersion1.Split(','), asVersion2 = sVersion2.Split(',');
+            DateTime date1, date2;
+            Version version1, version2;
+            if (DateTime.TryParse(asVersion1[0], CultureInfo.InvariantCulture, DateTimeStyles.None, out date1) &&
+                DateTime.TryParse(asVersion2[0], CultureInfo.InvariantCulture, DateTimeStyles.None, out date2) && date1 != date2)
+                return date1.CompareTo(date2);
+            if (asVersion1.Length > 1 && asVersion2.Length > 1 &&
+                Version.TryParse(asVersion1[1].Trim(), out version1) && Version.TryParse(asVersion2[1].Trim(), out version2))
+                return version1.CompareTo(version2);
             return sVersion1.CompareTo( sVersion2 );
         }
 
@@ -748,10 +758,9 @@ namespace Cyteza.EibnetIp.Enumerator
                     // An empty line cannot contain the key, so line[0] is safe here.
                     if (iPos >= 0 && line[0] != ';')
                     {
-                        // Skips a fixed 12 characters after the key name, so the value is found
-                        // only when the separator before it has exactly that width; a shorter line
-                        // throws ArgumentOutOfRangeException.
-                        string sValue = line.Substring(iPos + PERSISTS_IA.Length + 12);
+                        // The value is the last field of the AddReg line, after the flags, whatever
+                        // the width of the flags field.
+                        string sValue = line.Substring(line.LastIndexOf(',') + 1);
                         iPos = sValue.IndexOf('\r');
                         if (iPos >= 0)
                         {

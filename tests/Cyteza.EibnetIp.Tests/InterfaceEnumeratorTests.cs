@@ -42,12 +42,12 @@ public class InterfaceEnumeratorTests : IDisposable
         symlink(real, Path.Combine(m_Dir, windowsPath));
     }
 
-    private static void WriteInf(string folder, string name, string classGuid, string driverVer, string hardwareId)
+    private static void WriteInf(string folder, string name, string classGuid, string driverVer, string hardwareId, string persists = "0x00010001,0")
     {
         File.WriteAllText(folder + "/" + name,
             "[Version]\r\nClassGUID=" + classGuid + "\r\nDriverVer=" + driverVer + "\r\n" +
             "[Manufacturer]\r\n%ManufacturerName%=Models\r\n[Models]\r\n%DeviceDesc%=Install, " + hardwareId + "\r\n" +
-            "[Install.AddReg]\r\nHKR,,PersistsIndividualAddress,0x00010001,0\r\n" +
+            "[Install.AddReg]\r\nHKR,,PersistsIndividualAddress," + persists + "\r\n" +
             "[Strings]\r\nManufacturerName=\"Cyteza Test\"\r\nDeviceDesc=\"KNX USB Interface\"\r\n");
     }
 
@@ -85,8 +85,8 @@ public class InterfaceEnumeratorTests : IDisposable
         // another class is neither copied nor listed; an INF without product id is not listed
         WriteInf("WELROTRO sc/Baggage", "other.inf", "{00000000-0000-0000-0000-000000000001}", "01/02/2020,1.0.0.1", "USB\\VID_1234&PID_0001");
         WriteInf("WELROTRO sc/Baggage", "novid.inf", KnxUsbClass, "01/02/2020,1.0.0.1", "USB\\VID_135E");
-        // a newer source replaces the copy, an older one does not
-        WriteInf("WELROTRO sc/Baggage", "newer.inf", KnxUsbClass, "03/01/2021,1.0.0.2", "USB\\VID_135E&PID_0023");
+        // a newer source replaces the copy, an older one does not; flags may be written short
+        WriteInf("WELROTRO sc/Baggage", "newer.inf", KnxUsbClass, "03/01/2021,1.0.0.2", "USB\\VID_135E&PID_0023", "0x10001,0");
         WriteInf("Welrotro sc/Falcon/USB", "newer.inf", KnxUsbClass, "01/02/2020,1.0.0.1", "USB\\VID_135E&PID_0099");
         WriteInf("WELROTRO sc/Baggage", "older.inf", KnxUsbClass, "01/02/2019,1.0.0.0", "USB\\VID_135E&PID_0099");
         WriteInf("Welrotro sc/Falcon/USB", "older.inf", KnxUsbClass, "01/02/2020,1.0.0.1", "USB\\VID_1234&PID_0001");
@@ -98,6 +98,7 @@ public class InterfaceEnumeratorTests : IDisposable
         Assert.Contains("1.0.0.1", File.ReadAllText("Welrotro sc/Falcon/USB/older.inf"));
         devices.Sort((a, b) => a.VendorID.CompareTo(b.VendorID));
         Assert.Equal(new[] { "1234:1", "135E:23" }, devices.ConvertAll(d => d.VendorID.ToString("X") + ":" + d.ProductID.ToString("X")));
+        Assert.False(devices[1].PersistsIndividualAddress);
     }
 
     [Fact]
