@@ -155,16 +155,26 @@ namespace Cyteza.EibnetIp.RoutingImpl
 					if(!lia.Equals(System.Net.IPAddress.Parse("127.0.0.1")))	// else: no connection -> return
 					{
 						m_RoutingSocket = new System.Net.Sockets.Socket(System.Net.Sockets.AddressFamily.InterNetwork, System.Net.Sockets.SocketType.Dgram, System.Net.Sockets.ProtocolType.Udp);
-						// ReuseAddress lets other routing clients on this computer bind the same
-						// multicast port at the same time.
-						m_RoutingSocket.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.ReuseAddress,true);
-						m_RoutingSocket.Bind(new IPEndPoint(LocalInterfaceAddress, Cyteza.EibnetIp.Types.Constants.EibnetMCPort));
-						// Membership is taken on the configured interface, so multicast traffic
-						// arrives only through that adapter.
-						m_RoutingSocket.SetSocketOption(System.Net.Sockets.SocketOptionLevel.IP, System.Net.Sockets.SocketOptionName.AddMembership, new System.Net.Sockets.MulticastOption(m_RoutingMulticastAddress, lia));
-						// A TTL of 4 lets routing packets cross up to four IP routers before being
-						// dropped.
-						m_RoutingSocket.SetSocketOption(System.Net.Sockets.SocketOptionLevel.IP, System.Net.Sockets.SocketOptionName.MulticastTimeToLive, 4);
+						try
+						{
+							// ReuseAddress lets other routing clients on this computer bind the same
+							// multicast port at the same time.
+							m_RoutingSocket.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.ReuseAddress,true);
+							m_RoutingSocket.Bind(new IPEndPoint(LocalInterfaceAddress, Cyteza.EibnetIp.Types.Constants.EibnetMCPort));
+							// Membership is taken on the configured interface, so multicast traffic
+							// arrives only through that adapter.
+							m_RoutingSocket.SetSocketOption(System.Net.Sockets.SocketOptionLevel.IP, System.Net.Sockets.SocketOptionName.AddMembership, new System.Net.Sockets.MulticastOption(m_RoutingMulticastAddress, lia));
+							// A TTL of 4 lets routing packets cross up to four IP routers before being
+							// dropped.
+							m_RoutingSocket.SetSocketOption(System.Net.Sockets.SocketOptionLevel.IP, System.Net.Sockets.SocketOptionName.MulticastTimeToLive, 4);
+						}
+						catch
+						{
+							// A socket that cannot be set up is closed, not left open.
+							m_RoutingSocket.Close();
+							m_RoutingSocket = null;
+							throw;
+						}
 						m_ReceiveThread = new Thread(new System.Threading.ThreadStart(ReceiveThread));
 						m_ReceiveThread.Start();
 						// Set only after the socket and thread exist; if any socket call above
@@ -256,7 +266,7 @@ namespace Cyteza.EibnetIp.RoutingImpl
 			byte[] ReceivedData = null;
 
 			// Runs until Disable aborts the thread; socket errors only pause for 1 ms and the loop
-			// retries.
+			// retries, and a socket closed by Disable counts as nothing received.
 			while(true)		// Endlossschleife, gestoppt durch Thread.Abort
 			{
 				if (! m_bOpen)
@@ -267,14 +277,21 @@ namespace Cyteza.EibnetIp.RoutingImpl
 
 				try
 				{
-					if(m_RoutingSocket != null)
-						nBytesReceived = m_RoutingSocket.ReceiveFrom(outdata, ref senderEP);
+					// Read once: Disable may null the field after the open flag was checked.
+					System.Net.Sockets.Socket routingSocket = m_RoutingSocket;
+					if(routingSocket != null)
+						nBytesReceived = routingSocket.ReceiveFrom(outdata, ref senderEP);
 				}
 				catch(System.Net.Sockets.SocketException e)
 				{
 					e.ToString();
 					nBytesReceived = 0;
 					System.Threading.Thread.Sleep(1);
+				}
+				catch(System.ObjectDisposedException)
+				{
+					// Disable closed the socket after the open flag was checked.
+					nBytesReceived = 0;
 				}
 
 				if(nBytesReceived > 0)
