@@ -772,8 +772,15 @@ namespace Cyteza.EibnetIp.CoreImpl
                             CSearchResponse SearchResponse = null;
                             // The whole 1024-byte buffer is parsed, not only iReceiveBytes, so
                             // leftover bytes from an earlier, longer datagram may remain after the
-                            // message.
-                            WholeMessage = new CEibnetIpMsg(abyReceiveBytes);
+                            // message. A datagram that does not parse is skipped.
+                            try
+                            {
+                                WholeMessage = new CEibnetIpMsg(abyReceiveBytes);
+                            }
+                            catch (FormatException)
+                            {
+                                continue;
+                            }
                             // search response
                             if ((int)WholeMessage.Body.ServiceType != 0x0202) continue;
                             SearchResponse = new CSearchResponse(WholeMessage);

@@ -137,6 +137,17 @@ public class DiscoveryTests
         Assert.Equal(1, enumerator.Count);
         Assert.Equal(0x0202, received[0][2] << 8 | received[0][3]);
 
+        // a datagram that is no KNXnet/IP frame, come before the response, does not end the search
+        CDeviceEnumerator.PreTransmitConfigRawDataHandler stray = (ref byte[] data) =>
+        {
+            using (UdpClient stranger = new UdpClient(new IPEndPoint(Net.Client, 0)))
+                stranger.Send(new byte[] { 1, 2, 3 }, 3, new IPEndPoint(Net.Client, data[12] << 8 | data[13]));
+        };
+        enumerator.OnPreTransmitConfigRawData += stray;
+        enumerator.Enumerate();
+        Assert.Equal(1, enumerator.Count);
+        enumerator.OnPreTransmitConfigRawData -= stray;
+
         // a search request turned into a connectionstate request gets no search response
         enumerator.OnPreTransmitConfigRawData += (ref byte[] data) => { data = Net.Hex("06 10 02 07 00 10 01 00 08 01 00 00 00 00 00 00"); };
         enumerator.Enumerate();
