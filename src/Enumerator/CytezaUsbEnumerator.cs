@@ -195,14 +195,14 @@ namespace Cyteza.EibnetIp.Enumerator
 
             // Before we close the process, we must
             // close the DeviceInfoSets we opened
-            if (m_hEibDeviceInfoSet.ToInt32() != -1)
+            if (m_hEibDeviceInfoSet.ToInt64() != -1)
             {
                 HIDImports.SetupDiDestroyDeviceInfoList(m_hEibDeviceInfoSet);
                 // The handle is set to Zero, not -1, so InitializeSetupDiClass will not reopen
                 // this set on the same instance.
                 m_hEibDeviceInfoSet = IntPtr.Zero;
             }
-            if (m_hHidDeviceInfoSet.ToInt32() != -1)
+            if (m_hHidDeviceInfoSet.ToInt64() != -1)
             {
                 HIDImports.SetupDiDestroyDeviceInfoList(m_hHidDeviceInfoSet);
                 m_hHidDeviceInfoSet = IntPtr.Zero;
@@ -219,7 +219,7 @@ namespace Cyteza.EibnetIp.Enumerator
             //
             // First, open device info set for all devices belonging to our class
             //
-            if (m_hEibDeviceInfoSet.ToInt32() == -1)
+            if (m_hEibDeviceInfoSet.ToInt64() == -1)
             {
                 // Flags 0x0A request devices that are present, with the class GUID used as the
                 // device interface class.
@@ -234,7 +234,7 @@ namespace Cyteza.EibnetIp.Enumerator
             // This is required so associate group- and individual address with 
             // the CYTEZA devices found above.
             //
-            if (m_hHidDeviceInfoSet.ToInt32() == -1)
+            if (m_hHidDeviceInfoSet.ToInt64() == -1)
             {
                 // Flags 0x1A add "all classes", so every present device interface is listed rather
                 // than only HID ones; the HID filter is applied later in
