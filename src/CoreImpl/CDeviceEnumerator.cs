@@ -41,7 +41,7 @@ namespace Cyteza.EibnetIp.CoreImpl
         /// </summary>
         protected AutoResetEvent m_SpecificDeviceFound = new AutoResetEvent(false);
         
-        protected IPAddress   m_localIpAddressToSearchFrom = IPAddress.Parse("0.0.0.0");
+        protected IPAddress   m_localIpAddressToSearchFrom = IPAddress.Any;
 
 
         /// <summary>
@@ -412,7 +412,7 @@ namespace Cyteza.EibnetIp.CoreImpl
         {
             // When no specific search address is set, every adapter address is collected.
             // Otherwise only the configured address is used.
-            if (m_localIpAddressToSearchFrom.Equals(IPAddress.Parse("0.0.0.0")))
+            if (m_localIpAddressToSearchFrom.Equals(IPAddress.Any))
             {
                 bool isWin9x = CytezaAux.Is95NT();
                 if (isWin9x)
@@ -599,7 +599,7 @@ namespace Cyteza.EibnetIp.CoreImpl
             Socket sock = null;
 
             string sLocalIp = "0.0.0.0";
-            IPAddress ipaLocal = new IPAddress(0);
+            IPAddress ipaLocal = IPAddress.Any;
             m_AddressListAccess.WaitOne();
             // If the list is already empty, the address stays 0.0.0.0. Later checks then skip the
             // send, and the thread ends straight away.
@@ -796,7 +796,7 @@ namespace Cyteza.EibnetIp.CoreImpl
 
                             // we do not want to take over all devices when looking for a specific device
                             if (this.m_SpecificDevice != null &&
-                                !this.m_SpecificDevice.Equals(new IPAddress(0)) &&
+                                !this.m_SpecificDevice.Equals(IPAddress.Any) &&
                                 this.m_SpecificDevice.Equals(SearchResponse.Body.ControlEndpoint.IpAddress))
                             {
                                 // The list is cleared so that the matching device alone is at

@@ -78,7 +78,7 @@ namespace Cyteza.EibnetIp.CoreImpl
 			{
 				IPHostEntry	h = Dns.Resolve("");
 				foreach(IPAddress a in h.AddressList)
-					if (!a.Equals(IPAddress.Parse("0.0.0.0")) && !a.Equals(IPAddress.Parse("127.0.0.1"))) return a; 
+					if (!a.Equals(IPAddress.Any) && !a.Equals(IPAddress.Loopback)) return a; 
 			}
 			else
 			{
@@ -492,10 +492,10 @@ namespace Cyteza.EibnetIp.CoreImpl
 								if (!m_bNatMode) m_localDataEP = new CIpv4Hpai(((IPEndPoint)m_localDataSocket.LocalEndPoint).Address, ((IPEndPoint)m_localDataSocket.LocalEndPoint).Port);
 							}
 
-							if (m_localConfigEP.IpAddress.Equals(IPAddress.Parse("0.0.0.0"))) m_localConfigEP.IpAddress = GetDefaultLocalIpAddress();
+							if (m_localConfigEP.IpAddress.Equals(IPAddress.Any)) m_localConfigEP.IpAddress = GetDefaultLocalIpAddress();
 							if (!m_bNatMode)
 							{
-								if (m_localDataEP.IpAddress.Equals(IPAddress.Parse("0.0.0.0"))) m_localDataEP.IpAddress = GetDefaultLocalIpAddress();
+								if (m_localDataEP.IpAddress.Equals(IPAddress.Any)) m_localDataEP.IpAddress = GetDefaultLocalIpAddress();
 							}
 							else
 							{
@@ -1053,7 +1053,7 @@ namespace Cyteza.EibnetIp.CoreImpl
 							if(cresbody.Status == 0 && cresbody.ResponseData.ConnectionType == ConnectionType)
 							{
 								bool bUseIPEPForDataChannel = false;
-								if(cresbody.DataEndpoint.IpAddress.Equals(IPAddress.Parse("0.0.0.0")))
+								if(cresbody.DataEndpoint.IpAddress.Equals(IPAddress.Any))
 								{
 									bUseIPEPForDataChannel = true;
 									m_remoteDataEP = new CIpv4Hpai(((IPEndPoint)ep).Address, ((IPEndPoint)ep).Port);

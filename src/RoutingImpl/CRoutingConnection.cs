@@ -152,7 +152,7 @@ namespace Cyteza.EibnetIp.RoutingImpl
 
 					// A loopback address means no usable network adapter, so the method throws
 					// instead of opening a socket.
-					if(!lia.Equals(System.Net.IPAddress.Parse("127.0.0.1")))	// else: no connection -> return
+					if(!lia.Equals(System.Net.IPAddress.Loopback))	// else: no connection -> return
 					{
 						m_RoutingSocket = new System.Net.Sockets.Socket(System.Net.Sockets.AddressFamily.InterNetwork, System.Net.Sockets.SocketType.Dgram, System.Net.Sockets.ProtocolType.Udp);
 						try
