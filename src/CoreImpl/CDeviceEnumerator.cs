@@ -287,7 +287,7 @@ namespace Cyteza.EibnetIp.CoreImpl
                 if (aThread != null && aThread.ThreadState == ThreadState.Running)
                 {
                     // wait for the search timeout
-                    aThread.Join(m_nSearchTimeout * (int)(1000));
+                    aThread.Join(m_nSearchTimeout * 1000);
 
                     // abort if not yet finished
                     if (aThread != null && aThread.ThreadState == ThreadState.Running)
@@ -782,7 +782,7 @@ namespace Cyteza.EibnetIp.CoreImpl
                                 continue;
                             }
                             // search response
-                            if ((int)WholeMessage.Body.ServiceType != 0x0202) continue;
+                            if (WholeMessage.Body.ServiceType != SvcType.SearchResponse) continue;
                             SearchResponse = new CSearchResponse(WholeMessage);
 
                             // have to make sure the family is supported when we need it
@@ -1143,7 +1143,7 @@ namespace Cyteza.EibnetIp.CoreImpl
             set
             {
                 // Capped at 600 seconds. Values of zero or below pass through unchanged.
-                m_nSearchTimeout = Math.Min(value, (6*100));
+                m_nSearchTimeout = Math.Min(value, 600);
             }
         }
         #endregion

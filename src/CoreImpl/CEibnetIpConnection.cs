@@ -993,7 +993,7 @@ namespace Cyteza.EibnetIp.CoreImpl
 					Log.InfoLog("ConfigReceiveThread aborted: socket error " + socex.ErrorCode);
 					// A would-block error means the socket was left non-blocking; it is switched
 					// back and the loop keeps running instead of exiting.
-					if (socex.ErrorCode == 10035) // WSAEWOULDBLOCK
+					if (socex.SocketErrorCode == SocketError.WouldBlock)
 					{
 						lock (m_localSocketsLock)
 						{
@@ -1262,7 +1262,7 @@ namespace Cyteza.EibnetIp.CoreImpl
 			{
 				// Only header version 0x0610 is accepted; any other version yields null, which the
 				// callers log as an unparsable message.
-				if (EibnetIpMsg.Header.MsgHeaderVersion == 0x0610)
+				if (EibnetIpMsg.Header.MsgHeaderVersion == EibnetIpMsgHeaderVersion.HEADER_10)
 				{
 					// extract header
 					CEibnetIpMsgHeader10	hdr	=	(CEibnetIpMsgHeader10)EibnetIpMsg.Header;
@@ -1336,7 +1336,7 @@ namespace Cyteza.EibnetIp.CoreImpl
 				catch (SocketException socex)
 				{
 					Log.InfoLog("(DataReceiveThread) aborted: socket error " + socex.ErrorCode);
-					if (socex.ErrorCode == 10035) // WSAEWOULDBLOCK
+					if (socex.SocketErrorCode == SocketError.WouldBlock)
 					{
 						lock (m_localSocketsLock)
 						{
@@ -2250,7 +2250,7 @@ namespace Cyteza.EibnetIp.CoreImpl
 					catch (SocketException socex)
 					{
 						Log.InfoLog("(CloseBrokenConnection) on receive ignore socket error " + socex.ErrorCode);
-						if (socex.ErrorCode == 10035) // WSAEWOULDBLOCK
+						if (socex.SocketErrorCode == SocketError.WouldBlock)
 						{
 							NewLocalConfigSocket.Blocking = true;
 						}
