@@ -935,7 +935,7 @@ namespace Cyteza.EibnetIp.CoreImpl
                         // The request goes out from m_LocalInterfaceAddress, not from the adapter
                         // that received the response.
                         return GetDeviceDescription(m_LocalInterfaceAddress, DeviceAddress, 
-                            Convert.ToInt32(DevInfo.Body.ControlEndpoint.PortNumber));
+                            DevInfo.Body.ControlEndpoint.PortNumber);
                     }
             }
             return null;
@@ -959,7 +959,7 @@ namespace Cyteza.EibnetIp.CoreImpl
                 if (theAddr.CompareTo(DevInfo.Body.DeviceHardware.MacAddress.Address)) 
                 {
                     return GetDeviceDescription(m_LocalInterfaceAddress, DevInfo.Body.ControlEndpoint.IpAddress,
-                        Convert.ToInt32(DevInfo.Body.ControlEndpoint.PortNumber));
+                        DevInfo.Body.ControlEndpoint.PortNumber);
                 }
             }
             // Returns null when no device found has this MAC address.
@@ -1005,14 +1005,14 @@ namespace Cyteza.EibnetIp.CoreImpl
             
             // Connect fixes the local endpoint, whose port is then placed into the request so the
             // device knows where to reply.
-            sock.Connect((new IPEndPoint(ConfigEndpoint.IpAddress, (Int32)ConfigEndpoint.PortNumber)));
+            sock.Connect(new IPEndPoint(ConfigEndpoint.IpAddress, ConfigEndpoint.PortNumber));
             
             CIpv4Hpai epLocalHostHpai = new CIpv4Hpai(LocalInterfaceAddress, 
                 ((IPEndPoint)(sock.LocalEndPoint)).Port);
             
             // have to prepare a destination endpoint for receiving async responses
             IPEndPoint epRemoteConfigEP = new IPEndPoint(ConfigEndpoint.IpAddress, 
-                (Int32)(ConfigEndpoint.PortNumber));
+                ConfigEndpoint.PortNumber);
             
             CDescriptionRequest descrReq = new CDescriptionRequest();
             descrReq.Body.ControlEndpoint = epLocalHostHpai;

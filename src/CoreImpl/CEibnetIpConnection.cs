@@ -513,7 +513,7 @@ namespace Cyteza.EibnetIp.CoreImpl
 						if (m_OnPreConnectRequestHandler != null) m_OnPreConnectRequestHandler(this, ref creq); 
 
 						// Convert CRequest to abyBodyData
-                        abyBodyData = (creq as CMandatoryConversionMethods).ToProtocolRep();
+                        abyBodyData = creq.ToProtocolRep();
 
 						// Handle OnPreTransmitConfigData operation
 						if (m_OnPreTransmitConfigRawDataHandler != null) m_OnPreTransmitConfigRawDataHandler(this, ref abyBodyData);
@@ -712,14 +712,14 @@ namespace Cyteza.EibnetIp.CoreImpl
 					{
 						dreq							=	new CDisconnectRequest();
 						dreq.Body.ChannelId		=	m_byCommunicationChannelId;
-						dreq.Body.ControlEndpoint			=	(CHpai)m_localConfigEP;
+						dreq.Body.ControlEndpoint			=	m_localConfigEP;
 						try
 						{
 							// Handle OnPreDisconnectRequest operation
 							if (m_OnPreDisconnectRequestHandler != null) m_OnPreDisconnectRequestHandler(this, ref dreq); 
 							
 							// Convert disconnect request into data
-							abyData = (dreq as CMandatoryConversionMethods).ToProtocolRep();
+							abyData = dreq.ToProtocolRep();
 							
 							// Handle OnPreTransmitConfigRawData operation
 							if (m_OnPreTransmitConfigRawDataHandler != null) m_OnPreTransmitConfigRawDataHandler(this, ref abyData);
@@ -1041,7 +1041,7 @@ namespace Cyteza.EibnetIp.CoreImpl
 							// send event to listeners
 							if (m_OnConnectResponseHandler != null)
 							{
-								CConnectResponse tmpConnectResponse = new CConnectResponse((msg as CMandatoryConversionMethods).ToProtocolRep());
+								CConnectResponse tmpConnectResponse = new CConnectResponse(msg.ToProtocolRep());
 								m_OnConnectResponseHandler(this, (IPEndPoint)ep, tmpConnectResponse);
 							}
 
@@ -1126,7 +1126,7 @@ namespace Cyteza.EibnetIp.CoreImpl
 						// send event to listeners
 						if (m_OnConnectionstateResponseHandler != null)
 						{
-							CConnectionStateResponse tmpResponse = new CConnectionStateResponse((msg as CMandatoryConversionMethods).ToProtocolRep());
+							CConnectionStateResponse tmpResponse = new CConnectionStateResponse(msg.ToProtocolRep());
 							m_OnConnectionstateResponseHandler(this, (IPEndPoint)ep, tmpResponse);
 						}
 
@@ -1169,7 +1169,7 @@ namespace Cyteza.EibnetIp.CoreImpl
 						CDisconnectResponseBody dresbody	=	(CDisconnectResponseBody)msg.Body;
 					
 						// send event to listeners
-						CDisconnectResponse tmpDisconnectResponse = new CDisconnectResponse((msg as CMandatoryConversionMethods).ToProtocolRep());
+						CDisconnectResponse tmpDisconnectResponse = new CDisconnectResponse(msg.ToProtocolRep());
 						if (m_OnDisconnectResponseHandler != null)
 						{
 							m_OnDisconnectResponseHandler(this, tmpDisconnectResponse);
@@ -1241,7 +1241,7 @@ namespace Cyteza.EibnetIp.CoreImpl
 				try
 				{
 					EibnetIpMsg			=	new CEibnetIpMsg(data);
-					byte[]	converted	=	(EibnetIpMsg as CMandatoryConversionMethods).ToProtocolRep();
+					byte[]	converted	=	EibnetIpMsg.ToProtocolRep();
 					Log.InfoLog("(GetEibnetIpMsgFromRawData) Received telegram: " + CBufferConvert.ToString(converted));
 				}
 				catch(System.Exception ex)
@@ -1426,7 +1426,7 @@ namespace Cyteza.EibnetIp.CoreImpl
 								int nSent	=	0;
 								try
 								{
-									byte[] abyData = (tack as CMandatoryConversionMethods).ToProtocolRep();
+									byte[] abyData = tack.ToProtocolRep();
 									if (Log.IsInfoLogEnabled()) Log.InfoLog("(DataReceiveThread) Transmitting ACK: " + CBufferConvert.ToString(abyData));
 
 									// Handle OnPreTransmitConfigData operation
@@ -1581,11 +1581,11 @@ namespace Cyteza.EibnetIp.CoreImpl
 									{
 										if (m_bNatMode == false)
 										{
-											if (m_localDataSocket != null) m_localDataSocket.Send((tack as CMandatoryConversionMethods).ToProtocolRep());
+											if (m_localDataSocket != null) m_localDataSocket.Send(tack.ToProtocolRep());
 										}
 										else
 										{
-											if (m_localConfigSocket != null) m_localConfigSocket.Send((tack as CMandatoryConversionMethods).ToProtocolRep());
+											if (m_localConfigSocket != null) m_localConfigSocket.Send(tack.ToProtocolRep());
 										}
 									}
 								}
@@ -1727,7 +1727,7 @@ namespace Cyteza.EibnetIp.CoreImpl
 									m_LastTunnelingRequest				=	treq;
 
 									// Convert CTunnelingRequest to ByteArray
-									byte[] abySendData	=	(treq as CMandatoryConversionMethods).ToProtocolRep();
+									byte[] abySendData	=	treq.ToProtocolRep();
 
 									// Transmit first try data
 									lock (m_localSocketsLock)
@@ -1787,7 +1787,7 @@ namespace Cyteza.EibnetIp.CoreImpl
 									// advances only when one of them is acked.
 									for(int nTransmitCntr = 1; nTransmitCntr <= 4; nTransmitCntr++)
 									{
-										byte[] abyWriteBodyData = (creq as CMandatoryConversionMethods).ToProtocolRep();
+										byte[] abyWriteBodyData = creq.ToProtocolRep();
 
 										// Handle OnPreTransmitConfigRawData operation
 										if (m_OnPreTransmitConfigRawDataHandler != null) m_OnPreTransmitConfigRawDataHandler(this, ref abyWriteBodyData);
@@ -1897,7 +1897,7 @@ namespace Cyteza.EibnetIp.CoreImpl
 					// Transmit heartbeat
 					try
 					{
-						abyData	=	(csreq as CMandatoryConversionMethods).ToProtocolRep();
+						abyData	=	csreq.ToProtocolRep();
 
 						// Handle OnPreTransmitHeartbeatRawData operation
 						if (m_OnPreTransmitHeartbeatRawDataHandler != null) m_OnPreTransmitHeartbeatRawDataHandler(this, ref abyData);
@@ -2020,7 +2020,7 @@ namespace Cyteza.EibnetIp.CoreImpl
 				// Transmit connectionstate request
 				try
 				{
-					abyData	=	(csreq as CMandatoryConversionMethods).ToProtocolRep();
+					abyData	=	csreq.ToProtocolRep();
 
 					// Handle OnPreTransmitHeartbeatRawData operation
 					if (m_OnPreTransmitHeartbeatRawDataHandler != null) m_OnPreTransmitHeartbeatRawDataHandler(this, ref abyData);
@@ -2175,7 +2175,7 @@ namespace Cyteza.EibnetIp.CoreImpl
 					try
 					{
 						NewLocalConfigSocket.Connect(RemoteEndPoint);
-						byte[] data = (dis as CMandatoryConversionMethods).ToProtocolRep();
+						byte[] data = dis.ToProtocolRep();
 						if (data != null)
 						{
 							if (Log.IsInfoLogEnabled()) Log.InfoLog("(CloseBrokenConnection) Transmitting disconnect request on channel " + byCommunicationChannelId + " data: " + CBufferConvert.ToString(data));
@@ -2210,7 +2210,7 @@ namespace Cyteza.EibnetIp.CoreImpl
 									case(SvcType.TunnelingDisconnectResponse):
 									{
 										CDisconnectResponseBody errBody	=	(CDisconnectResponseBody)EibnetIpMsg.Body;
-										new CDisconnectResponse((EibnetIpMsg as CMandatoryConversionMethods).ToProtocolRep());
+										new CDisconnectResponse(EibnetIpMsg.ToProtocolRep());
 									
 										if((errBody.ChannelId == byCommunicationChannelId) &&
 											(errBody.Status == Convert.ToByte(CDisconnectResponse.StatusCode.NoError)))

@@ -239,7 +239,7 @@ namespace Cyteza.EibnetIp.RoutingImpl
 				RoutingPkg.Body.cEMIData.Data = abyData;
 				// Wraps the cEMI bytes in a routing indication frame; the result goes to the
 				// multicast group, not to one device.
-				byte[] ar = ((CMandatoryConversionMethods)RoutingPkg).ToProtocolRep();
+				byte[] ar = RoutingPkg.ToProtocolRep();
 				if(m_RoutingSocket != null)
 				{
 					m_RoutingSocket.SendTo(ar, m_groupEP);
