@@ -670,28 +670,14 @@ namespace Cyteza.EibnetIp.CoreImpl
                     MulticastOption mcastOption = new MulticastOption(Constants.EibnetMCAddr, ipaForced);
                                         
                     // add this client socket to the group
-                    try
-                    {
-                        // Joining the group on ipaForced ties the multicast membership to this
-                        // adapter instead of the system default.
-                        sock.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership,
-                            mcastOption);
-                    }
-                    catch (Exception )
-                    {
-                        throw;
-                    }
+                    // Joining the group on ipaForced ties the multicast membership to this
+                    // adapter instead of the system default.
+                    sock.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership,
+                        mcastOption);
 
                     // set timeout
-                    try
-                    {
-                        sock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, 
-                            (m_nReceiveTimeout * 1000));
-                    }
-                    catch (Exception )
-                    {
-                        throw;
-                    }
+                    sock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, 
+                        m_nReceiveTimeout * 1000);
         
                     // set non-blocking mode
                     sock.Blocking = false;

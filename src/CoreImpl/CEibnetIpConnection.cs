@@ -1622,7 +1622,6 @@ namespace Cyteza.EibnetIp.CoreImpl
 					case(SvcType.DeviceManagementAck):
 					{
 						Log.InfoLog("(DataReceiveThread) Received device configuration ACK");
-						CDeviceConfigurationAckBody tackbody	=	(CDeviceConfigurationAckBody)msg.Body;
 						// Any device management ack wakes the writer, whatever its sequence
 						// number, unlike the tunneling ack which must match the last request.
 						m_ServiceAckEvent.Set();				// signal to correctly waiting writing thread

@@ -31,8 +31,8 @@ namespace Cyteza.EibnetIp.CoreImpl
 
                 // Bit 0 turns on info logging and bit 1 turns on error logging; for example 3
                 // enables both and 2 enables errors only.
-                _isInfoLogOn = (nLogLevel & 0x01) != 0 ? true : false;
-                _isErrorLogOn = (nLogLevel & 0x02) != 0 ? true : false;
+                _isInfoLogOn = (nLogLevel & 0x01) != 0;
+                _isErrorLogOn = (nLogLevel & 0x02) != 0;
             }
             catch (Exception ) { }
             finally

@@ -5,9 +5,6 @@ using System.ComponentModel;
 
 namespace Cyteza.EibnetIp.DeviceManagementImpl
 {
-    using System;
-    using System.ComponentModel;
-
     #region Device Management classes
        #region PT Converter
 
@@ -84,11 +81,9 @@ namespace Cyteza.EibnetIp.DeviceManagementImpl
                 {            
                     if (m_abyData != null && m_abyData.Length >= 2) 
                     {
-                        Int32 u = 0;
                         // Big-endian, for example the bytes 0x01 0x2C give 1*256+44 = 300. A null
                         // buffer or one shorter than 2 bytes reads as 0.
-                        u = Convert.ToInt32(m_abyData[0]) * 256 + Convert.ToInt32(m_abyData[1]);
-                        return u;
+                        return m_abyData[0] * 256 + m_abyData[1];
                     }
                     else
                     {
@@ -112,14 +107,12 @@ namespace Cyteza.EibnetIp.DeviceManagementImpl
                 {
                     if (m_abyData != null && m_abyData.Length >= 4) 
                     {
-                        Int64 l = 0;
                         // Big-endian unsigned, for example the bytes 00 01 00 00 give 65536. A
                         // buffer shorter than 4 bytes reads as 0.
-                        l = (Int64)m_abyData[0] * 16777216 + 
+                        return (Int64)m_abyData[0] * 16777216 + 
                                       (Int64)m_abyData[1] * 65536 + 
                                               (Int64)m_abyData[2] * 256 + 
                                                   (Int64)m_abyData[3];
-                        return l;
                     }
                     else
                     {
@@ -144,9 +137,7 @@ namespace Cyteza.EibnetIp.DeviceManagementImpl
                     // A single unsigned byte from 0 to 255. An empty or null buffer reads as 0.
                     if (m_abyData != null && m_abyData.Length >= 1) 
                     {
-                        Int32 u = 0;
-                        u = Convert.ToInt32(m_abyData[0]);
-                        return u;
+                        return m_abyData[0];
                     }
                     else
                     {

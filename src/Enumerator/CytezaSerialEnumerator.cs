@@ -416,7 +416,7 @@ namespace Cyteza.EibnetIp.Enumerator
 				uint   bytesReturned					= 0;
 				// The result of the driver call is ignored; this method always returns false and
 				// callers do not check it.
-				bool bSucceeded							= HIDImports.DeviceIoControl(hDevice, messageId, pUnmanagedMemory, nSizeInBytes, 
+				HIDImports.DeviceIoControl(hDevice, messageId, pUnmanagedMemory, nSizeInBytes, 
 																IntPtr.Zero, 0, out bytesReturned, IntPtr.Zero);
 			}
 			finally

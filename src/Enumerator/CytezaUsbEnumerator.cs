@@ -770,7 +770,7 @@ namespace Cyteza.EibnetIp.Enumerator
                         if (Int32.TryParse(sValue, NumberStyles.AllowLeadingWhite, CultureInfo.InvariantCulture, out iValue) == false)
                             break;
 
-                        bIsPersistantIa = (iValue != 0) ? true : false;
+                        bIsPersistantIa = iValue != 0;
                         break;
                     }
                 }

@@ -282,9 +282,8 @@ namespace Cyteza.EibnetIp.RoutingImpl
 					if(routingSocket != null)
 						nBytesReceived = routingSocket.ReceiveFrom(outdata, ref senderEP);
 				}
-				catch(System.Net.Sockets.SocketException e)
+				catch(System.Net.Sockets.SocketException)
 				{
-					e.ToString();
 					nBytesReceived = 0;
 					System.Threading.Thread.Sleep(1);
 				}
@@ -342,14 +341,12 @@ namespace Cyteza.EibnetIp.RoutingImpl
 										break;
 								}
 							}
-							catch(System.Exception ex)
+							catch(System.Exception)
 							{
-								ex.ToString();
 							}
 						}
-						catch(System.Exception ex)
+						catch(System.Exception)
 						{
-							ex.ToString();
 						}
 					}
 				}
