@@ -430,10 +430,10 @@ namespace Cyteza.EibnetIp.CoreImpl
                 }
                 else
                 {
-                    List<NetworkAdapterInfo> nwiAar = m_NetworkAdapterEnumerator.GetNetworkAdapterInfos(true, true, true);
-                    foreach (NetworkAdapterInfo nwiAaInfo in nwiAar)
+                    List<NetworkAdapterInfo> adapterInfos = m_NetworkAdapterEnumerator.GetNetworkAdapterInfos(true, true, true);
+                    foreach (NetworkAdapterInfo adapterInfo in adapterInfos)
                     {
-                        foreach (IPAddress ipAddr in nwiAaInfo.IpAddresses)
+                        foreach (IPAddress ipAddr in adapterInfo.IpAddresses)
                         {
                             // exclude IPAddress.Any: generic local adapter
                             // exclude IPAddress.Loopback: loopback not used here
@@ -441,7 +441,7 @@ namespace Cyteza.EibnetIp.CoreImpl
                                 !ipAddr.Equals(IPAddress.Loopback))
                             {
                                 String sIp = ipAddr.ToString();
-                                String sInterface = nwiAaInfo.InterfaceDescription;
+                                String sInterface = adapterInfo.InterfaceDescription;
 
                                 _log.LogInfo("adapter addr = " + sIp +
                                     ", name = " + sInterface);

@@ -82,11 +82,11 @@ namespace Cyteza.EibnetIp.CoreImpl
 			}
 			else
 			{
-				NetworkAdapterEnumerator dee = new NetworkAdapterEnumerator();
-				List<NetworkAdapterInfo> list_nwai = dee.GetNetworkAdapterInfos(true, true, false);
-				foreach(NetworkAdapterInfo nwai in list_nwai)
+				NetworkAdapterEnumerator adapterEnumerator = new NetworkAdapterEnumerator();
+				List<NetworkAdapterInfo> adapterInfos = adapterEnumerator.GetNetworkAdapterInfos(true, true, false);
+				foreach(NetworkAdapterInfo adapterInfo in adapterInfos)
 				{
-					foreach(IPAddress a in nwai.IpAddresses)
+					foreach(IPAddress a in adapterInfo.IpAddresses)
 					{
 						if (!a.Equals(IPAddress.Any) && !a.Equals(IPAddress.Loopback))
 						{
@@ -2090,7 +2090,7 @@ namespace Cyteza.EibnetIp.CoreImpl
 			// Sends a disconnect for a given channel outside any live session and waits for one
 			// response; returns true only when a disconnect response is received, whatever its
 			// status.
-			bool x = false;
+			bool bReceiveConfirmation = false;
 			Log.InfoLog("(CloseBrokenConnection) start");
 			// Channel id 0 is used here as the mark for no channel to close.
 			if (byCommunicationChannelId == 0)
@@ -2223,13 +2223,13 @@ namespace Cyteza.EibnetIp.CoreImpl
 										m_bConnected = false;
 										m_DisconnectedEvent.Set();
 										m_ConnectionState				=	ConnectionState.Disconnected;
-										x = true;
+										bReceiveConfirmation = true;
 										break;
 									}
 									default:
 									{
 										Log.ErrorLog("(CloseBrokenConnection) receive disconnect response with invalid service type.");
-										x = false;
+										bReceiveConfirmation = false;
 										break;
 									}
 								}
@@ -2237,13 +2237,13 @@ namespace Cyteza.EibnetIp.CoreImpl
 							else
 							{
 								Log.ErrorLog("(CloseBrokenConnection) error creating EibnetIpMsg from rawbuffer.");
-								x = false;
+								bReceiveConfirmation = false;
 							}
 						}
 						else
 						{
 							Log.ErrorLog("(CloseBrokenConnection) no receive data.");
-							x = false;
+							bReceiveConfirmation = false;
 						}
 					}
 					catch (SocketException socex)
@@ -2253,7 +2253,7 @@ namespace Cyteza.EibnetIp.CoreImpl
 						{
 							NewLocalConfigSocket.Blocking = true;
 						}
-						x = false;
+						bReceiveConfirmation = false;
 					}
 					catch (System.Threading.ThreadAbortException)
 					{
@@ -2288,10 +2288,10 @@ namespace Cyteza.EibnetIp.CoreImpl
 				}
 				else
 				{
-					x = false;
+					bReceiveConfirmation = false;
 				}
 			}
-			return x;
+			return bReceiveConfirmation;
 		}
 
 		public IPEndPoint ConfigIPEP

@@ -762,11 +762,11 @@ namespace Cyteza.EibnetIp.Enumerator
 				// Assumes a name starting with "COM" followed by the number, e.g. "COM12" gives
 				// "12".
 				string sPortNumber						= sComPort.Substring(3);
-				string pathPortOutlook					= "";
-				bool bRet								= GetDriverData(sPortNumber, CytezaPeiType.Pei10, ref pathPortOutlook);
+				string symbolicLink						= "";
+				bool bRet								= GetDriverData(sPortNumber, CytezaPeiType.Pei10, ref symbolicLink);
 				if (bRet == true)
 				{
-					deviceName							= @"\\.\" + pathPortOutlook;
+					deviceName							= @"\\.\" + symbolicLink;
 				}
 			}
 			m_Log.InfoLog("DriverName = " + deviceName);
@@ -795,11 +795,11 @@ namespace Cyteza.EibnetIp.Enumerator
 			else
 			{
 				string sPortNumber						= sComPort.Substring(3);
-				string pathPortOutlook					= "";
-				bool bRet								= GetDriverData(sPortNumber, CytezaPeiType.Pei16, ref pathPortOutlook);
+				string symbolicLink						= "";
+				bool bRet								= GetDriverData(sPortNumber, CytezaPeiType.Pei16, ref symbolicLink);
 				if (bRet == true)
 				{
-					deviceName							= @"\\.\" + pathPortOutlook;
+					deviceName							= @"\\.\" + symbolicLink;
 				}
 			}
 			m_Log.InfoLog("DriverName = " + deviceName);
@@ -812,16 +812,16 @@ namespace Cyteza.EibnetIp.Enumerator
 			bool bRet									= true;
 			HIDImports.SP_DEVINFO_DATA spDevInfoData	= new HIDImports.SP_DEVINFO_DATA();
 			
-			string  s									= "";
+			string  sHardwareId							= "";
 			if (peiType == CytezaPeiType.Pei16)
 			{
 				// PEI-16
-				s										= @"*EIB0016";
+				sHardwareId								= @"*EIB0016";
 			}
 			else
 			{
 				// PEI-10
-				s										= @"*EIB0010";
+				sHardwareId								= @"*EIB0010";
 			}
 			// for each device
 			while(bRet == true)
@@ -843,7 +843,7 @@ namespace Cyteza.EibnetIp.Enumerator
 						break;
 					}
 				}
-				uint  requiredSize					;
+				uint  propertyRegDataType			;
 				uint BufferSize						= 0 ;
 				// First call with no buffer only obtains the needed size of the hardware ID
 				// property (SPDRP 1).
@@ -851,17 +851,17 @@ namespace Cyteza.EibnetIp.Enumerator
 					m_hEibDeviceInfoSet, 
 					ref spDevInfoData, 
 					1, 
-					out requiredSize, 
+					out propertyRegDataType, 
 					null, 
 					0, 
 					out BufferSize);
 				byte[] buffer						= new byte[BufferSize];
-				if (HIDImports.SetupDiGetDeviceRegistryProperty(m_hEibDeviceInfoSet, ref spDevInfoData, 1, out requiredSize, buffer, (uint) buffer.Length, out BufferSize) == true)
+				if (HIDImports.SetupDiGetDeviceRegistryProperty(m_hEibDeviceInfoSet, ref spDevInfoData, 1, out propertyRegDataType, buffer, (uint) buffer.Length, out BufferSize) == true)
 				{
 					// The property is a UTF-16 multi-string; Contains matches the ID anywhere in
 					// it.
-					string DeviceDescription		= System.Text.Encoding.Unicode.GetString(buffer);
-					if (DeviceDescription.Contains(s))
+					string hardwareIds				= System.Text.Encoding.Unicode.GetString(buffer);
+					if (hardwareIds.Contains(sHardwareId))
 					{
 						IntPtr hDeviceKeyInfo		= HIDImports.SetupDiOpenDevRegKey(
 							m_hEibDeviceInfoSet,
@@ -878,7 +878,7 @@ namespace Cyteza.EibnetIp.Enumerator
 						{
 							uint BufferSizeReturn	= 1024;
 							uint UType;
-							string s2				= "";
+							string sComPortValue	= "";
 							StringBuilder sb		= new StringBuilder();
 							string PropertyCom		= "ComPort";
 							if (HIDImports.RegQueryValueEx(hDeviceKeyInfo, PropertyCom, 0, out UType, sb, ref BufferSizeReturn) == 0)
@@ -888,13 +888,13 @@ namespace Cyteza.EibnetIp.Enumerator
 								byte[] enc							= ascii.GetBytes(sb.ToString());
 								for (int i = 0; i < enc.Length; i++)
 								{
-									// Each ASCII byte is appended as its decimal value, so s2 is a
+									// Each ASCII byte is appended as its decimal value, so sComPortValue is a
 									// string of byte codes rather than the port text, and equals
 									// sComPortNumber only if the registry text happens to produce
 									// those digits.
-									s2					+= enc[i].ToString();
+									sComPortValue		+= enc[i].ToString();
 								}
-								if (sComPortNumber.Equals(s2))
+								if (sComPortNumber.Equals(sComPortValue))
 								{
 									PropertyCom			= "SymbolicLink";
 									BufferSizeReturn	= 1024;
@@ -947,16 +947,16 @@ namespace Cyteza.EibnetIp.Enumerator
 			bool bRet									= true;
 			HIDImports.SP_DEVINFO_DATA spDevInfoData	= new HIDImports.SP_DEVINFO_DATA();
 			
-			string  s									= "";
+			string  sHardwareId							= "";
 			if (peiType == CytezaPeiType.Pei16)
 			{
 				// PEI-16
-				s										= @"*EIB0016";
+				sHardwareId								= @"*EIB0016";
 			}
 			else
 			{
 				// PEI-10
-				s										= @"*EIB0010";
+				sHardwareId								= @"*EIB0010";
 			}
 			// for each device
 			while(bRet == true)
@@ -976,21 +976,21 @@ namespace Cyteza.EibnetIp.Enumerator
 						break;
 					}
 				}
-				uint  requiredSize					;
+				uint  propertyRegDataType			;
 				uint BufferSize						= 0 ;
 				HIDImports.SetupDiGetDeviceRegistryProperty(
 					m_hEibDeviceInfoSet, 
 					ref spDevInfoData, 
 					1, 
-					out requiredSize, 
+					out propertyRegDataType, 
 					null, 
 					0, 
 					out BufferSize);
 				byte[] buffer						= new byte[BufferSize];
-				if (HIDImports.SetupDiGetDeviceRegistryProperty(m_hEibDeviceInfoSet, ref spDevInfoData, 1, out requiredSize, buffer, (uint) buffer.Length, out BufferSize) == true)
+				if (HIDImports.SetupDiGetDeviceRegistryProperty(m_hEibDeviceInfoSet, ref spDevInfoData, 1, out propertyRegDataType, buffer, (uint) buffer.Length, out BufferSize) == true)
 				{
-					string DeviceDescription		= System.Text.Encoding.Unicode.GetString(buffer);
-					if (DeviceDescription.Contains(s))
+					string hardwareIds				= System.Text.Encoding.Unicode.GetString(buffer);
+					if (hardwareIds.Contains(sHardwareId))
 					{
 						IntPtr hDeviceKeyInfo		= HIDImports.SetupDiOpenDevRegKey(
 							m_hEibDeviceInfoSet,
@@ -1007,7 +1007,7 @@ namespace Cyteza.EibnetIp.Enumerator
 						{
 							uint BufferSizeReturn	= 1024;
 							uint UType;
-							string s2				= "";
+							string sComPortValue	= "";
 							StringBuilder sb		= new StringBuilder();
 							string PropertyCom		= "ComPort";
 							if (HIDImports.RegQueryValueEx(hDeviceKeyInfo, PropertyCom, 0, out UType, sb, ref BufferSizeReturn) == 0)
@@ -1017,11 +1017,11 @@ namespace Cyteza.EibnetIp.Enumerator
 								byte[] enc							= ascii.GetBytes(sb.ToString());
 								for (int i = 0; i < enc.Length; i++)
 								{
-									s2					+= enc[i].ToString();
+									sComPortValue		+= enc[i].ToString();
 								}
 								// int.Parse throws on a non-numeric value;
 								// GetSerialPortsWithPeiDriversInstalled does not catch it.
-								lstPortNumbers.Add(int.Parse(s2));
+								lstPortNumbers.Add(int.Parse(sComPortValue));
 								deviceNumber			+= 1;
 							}
 							else

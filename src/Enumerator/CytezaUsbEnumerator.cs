@@ -339,7 +339,7 @@ namespace Cyteza.EibnetIp.Enumerator
             DirectoryInfo dir = new DirectoryInfo(destDir);
             // GetDirectories throws for a missing folder before the Exists check below can run, so
             // that check never throws.
-            DirectoryInfo[] sudDirs = dir.GetDirectories();
+            DirectoryInfo[] subDirs = dir.GetDirectories();
 
             if (!dir.Exists)
             {

@@ -239,10 +239,10 @@ namespace Cyteza.EibnetIp.RoutingImpl
 				RoutingPkg.Body.cEMIData.Data = abyData;
 				// Wraps the cEMI bytes in a routing indication frame; the result goes to the
 				// multicast group, not to one device.
-				byte[] ar = RoutingPkg.ToProtocolRep();
+				byte[] abySendData = RoutingPkg.ToProtocolRep();
 				if(m_RoutingSocket != null)
 				{
-					m_RoutingSocket.SendTo(ar, m_groupEP);
+					m_RoutingSocket.SendTo(abySendData, m_groupEP);
 				}
 			}
 			else
@@ -262,7 +262,7 @@ namespace Cyteza.EibnetIp.RoutingImpl
 
 			// Datagrams longer than 1024 bytes do not fit this buffer and cause ReceiveFrom to
 			// throw, which the loop treats as nothing received.
-			byte[] outdata = new byte[1024];	// Maximal length of the EIBnet/IP packet can be 65535 bytes in general, but is limited by underlying data link layer protocols to 1024 bytes (strange coincidence?!)
+			byte[] rawbuffer = new byte[1024];	// Maximal length of the EIBnet/IP packet can be 65535 bytes in general, but is limited by underlying data link layer protocols to 1024 bytes (strange coincidence?!)
 			byte[] ReceivedData = null;
 
 			// Runs until Disable aborts the thread; socket errors only pause for 1 ms and the loop
@@ -280,7 +280,7 @@ namespace Cyteza.EibnetIp.RoutingImpl
 					// Read once: Disable may null the field after the open flag was checked.
 					System.Net.Sockets.Socket routingSocket = m_RoutingSocket;
 					if(routingSocket != null)
-						nBytesReceived = routingSocket.ReceiveFrom(outdata, ref senderEP);
+						nBytesReceived = routingSocket.ReceiveFrom(rawbuffer, ref senderEP);
 				}
 				catch(System.Net.Sockets.SocketException)
 				{
@@ -304,7 +304,7 @@ namespace Cyteza.EibnetIp.RoutingImpl
 						ReceivedData = new byte[nBytesReceived];
 						for(int i=0; i<nBytesReceived; i++)
 						{
-							ReceivedData[i]=outdata[i];
+							ReceivedData[i]=rawbuffer[i];
 						}
 						try
 						{
