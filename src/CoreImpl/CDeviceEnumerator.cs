@@ -1171,7 +1171,7 @@ namespace Cyteza.EibnetIp.CoreImpl
         #endregion
     }
     
-    #region CCemiBufferConvert
+    #region CBufferConvert
     public class CBufferConvert
     {
         public CBufferConvert()

@@ -34,7 +34,7 @@ namespace Cyteza.EibnetIp.CoreImpl
         protected IPAddress m_LocalIpAddress = new IPAddress(0);
 
         #endregion
-        #region Contructor
+        #region Constructor
 
         public DeviceInfo (CSearchResponse sresp, IPAddress localIpAddress)
         {

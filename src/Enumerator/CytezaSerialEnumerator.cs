@@ -462,8 +462,8 @@ namespace Cyteza.EibnetIp.Enumerator
 			// Initialize ot get handle
 			if (m_hEibDeviceInfoSet.ToInt32() == HIDImports.INVALID_HANDLE_VALUE)
 			{
-				// Flags 0x0A request present devices that expose the interface given by
-				// EibnetGuid.
+				// Flags 0x0A are DIGCF_PRESENT | DIGCF_PROFILE: the present devices of the setup
+				// class EibnetGuid.
 				m_hEibDeviceInfoSet = HIDImports.SetupDiGetClassDevs(ref EibnetGuid, null, IntPtr.Zero, 
 					0x0A);
 			}

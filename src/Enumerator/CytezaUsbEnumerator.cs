@@ -221,8 +221,8 @@ namespace Cyteza.EibnetIp.Enumerator
             //
             if (m_hEibDeviceInfoSet.ToInt64() == -1)
             {
-                // Flags 0x0A request devices that are present, with the class GUID used as the
-                // device interface class.
+                // Flags 0x0A are DIGCF_PRESENT | DIGCF_PROFILE: the present devices of the setup
+                // class EibnetGuid.
                 m_hEibDeviceInfoSet = HIDImports.SetupDiGetClassDevs(ref EibnetGuid,
                                                                     null,
                                                                     IntPtr.Zero,
@@ -236,9 +236,8 @@ namespace Cyteza.EibnetIp.Enumerator
             //
             if (m_hHidDeviceInfoSet.ToInt64() == -1)
             {
-                // Flags 0x1A add "all classes", so every present device interface is listed rather
-                // than only HID ones; the HID filter is applied later in
-                // SetupDiEnumDeviceInterfaces.
+                // Flags 0x1A add DIGCF_DEVICEINTERFACE to those, so the set holds the present
+                // devices that expose the HID device interface.
                 Guid GuidHid = new Guid();
                 HIDImports.HidD_GetHidGuid(ref GuidHid);
                 m_hHidDeviceInfoSet = HIDImports.SetupDiGetClassDevs(ref GuidHid,
